@@ -471,8 +471,10 @@ namespace RalleVan.Live {
         }
 
         private static void OpenBrowser(string url) {
-            // Shell execution opens the URL with the system's default handler.
-            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+            // Shell execution opens the URL with the system's default handler. Mono before 6.12
+            // cannot shell-execute a URL on Linux, so there the desktop's opener is started itself.
+            if (Environment.OSVersion.Platform == PlatformID.Unix) Process.Start(new ProcessStartInfo("xdg-open", "\"" + url + "\"") { UseShellExecute = false });
+            else Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
         }
 
         /// <summary>
