@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -93,6 +94,25 @@ namespace RalleVan.Tests
                 Assert.Equal(true, grouped["grouped"]);
                 popup.Close();
             }
+        }
+
+        [Fact]
+        public void LinksOpenInTheDesktopsOpener()
+        {
+            // The lab's xdg-open records each address in .lab/opened.log, beside the lab's HOME.
+            string log = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "..", "opened.log");
+            if (File.Exists(log)) File.Delete(log);
+            using (var window = new LiveWindow(Path.GetTempPath(), Path.GetTempPath()))
+            {
+                var run = typeof(LiveWindow).GetMethod("RunCompleteAction", BindingFlags.NonPublic | BindingFlags.Instance);
+                foreach (var action in new[] { "openRalleVan", "openMinerTester", "openMarketRankSource" })
+                    Assert.Equal(true, ((Dictionary<string, object>)((Task<object>)run.Invoke(window, new object[] { action, null })).Result)["opened"]);
+            }
+            var expected = new[] { "https://rallevans.example/", "https://rallevans.example/minertester/", "https://coin-spectrum.com/mining/" };
+            // A window installs the Windows Forms context on this thread, which has no message loop
+            // here, so the wait blocks instead of awaiting.
+            for (var waited = 0; waited < 40 && (!File.Exists(log) || File.ReadAllLines(log).Length < 3); waited++) System.Threading.Thread.Sleep(100);
+            Assert.Equal(expected.OrderBy(line => line), File.ReadAllLines(log).OrderBy(line => line));
         }
     }
 }
