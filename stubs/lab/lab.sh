@@ -169,7 +169,11 @@ print(total[0], total[1])' "$LAB/test-results.xml" 2>/dev/null) || counts="0 0"
     [ "$rc" = 0 ] && [ "$2" = 0 ] && [ -s "$LAB/test-results.xml" ] ;;
 start)
     build src/RalleVan.csproj
-    lock; run mono "$ROOT/src/bin/Release/net48/RalleVan.exe"; exit $? ;;
+    # An update closes the program and starts its new version inside the lab, so the lab (and its
+    # Xvfb) stays until no copy of the program runs there.
+    lock; run bash -c 'mono "$1"; rc=$?
+        while ip netns pids '"$NS"' | xargs -r ps -o comm=,args= -p | grep -q "^mono[^ ]* .*RalleVan"; do sleep 1; done
+        exit $rc' start "$ROOT/src/bin/Release/net48/RalleVan.exe"; exit $? ;;
 selftest)
     build src/RalleVan.csproj
     rm -f "$LAB/data/native-check.txt"
