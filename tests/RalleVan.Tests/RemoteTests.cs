@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 using RalleVan.Live;
 using Xunit;
 
@@ -15,12 +13,8 @@ namespace RalleVan.Tests
     {
         private const string Host = "10.77.0.13";
 
-        // The lab's live ASIC data sits beside the lab's HOME.
-        private static string Password()
-        {
-            var asics = (IDictionary<string, object>)new JavaScriptSerializer().DeserializeObject(File.ReadAllText(Path.Combine(Environment.GetEnvironmentVariable("HOME"), "..", "asics.json")));
-            return (string)((IDictionary<string, object>)asics[Host])["password"];
-        }
+        // The password from the lab's live ASIC data.
+        private static string Password() { return (string)Lab.Device(Host)["password"]; }
 
         [Fact]
         public async Task RemoteAsicIsAddedRefreshedAndRemoved()
