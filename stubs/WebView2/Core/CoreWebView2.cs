@@ -1,6 +1,7 @@
 /*
- * Stand-in for the WebView2 runtime that drives Debian's Chromium: one page of a headless Chromium
- * with the WebView2 members the program uses. Every request of the page is held by the DevTools
+ * Stand-in for the WebView2 runtime that drives Debian's Chromium: one page, in a window of its own,
+ * of the headless Chromium that the controls on one profile folder share, with the WebView2 members
+ * the program uses. Every request of the page is held by the DevTools
  * Fetch domain, so navigations can be cancelled, filtered requests answered by the handlers and
  * virtual host names served from their folders. Events are raised on the control's UI thread.
  */
@@ -34,14 +35,19 @@ namespace Microsoft.Web.WebView2.Core
 })();";
         private static readonly object AutoAttach = new { autoAttach = true, waitForDebuggerOnStart = true, flatten = true };
         private readonly DevTools devTools;
+        private Action<string, Dictionary<string, object>, string> events;
         private string target;
         private string session;
         private readonly Dictionary<string, string> folders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private readonly List<Tuple<Regex, CoreWebView2WebResourceContext>> filters = new List<Tuple<Regex, CoreWebView2WebResourceContext>>();
         private readonly HashSet<string> popups = new HashSet<string>();
+        // Sessions of the frames, workers and windows attached under this control's page.
+        private readonly HashSet<string> children = new HashSet<string>();
         private bool bridge;
         private string bridgeScript;
         private string source = "about:blank";
+        // Set once the page has left the blank page it starts on.
+        private bool started;
         private object mainContext;
         // Network id of the main document being loaded, null when no navigation is open.
         private string navigation;
@@ -65,14 +71,14 @@ namespace Microsoft.Web.WebView2.Core
         // Starts Chromium for the control; post runs an action on the control's UI thread.
         internal static async Task<CoreWebView2> StartAsync(CoreWebView2Environment environment, Action<Action> post, int width, int height, int background)
         {
-            var devTools = await DevTools.StartAsync(environment, width, height);
+            var devTools = await DevTools.OpenAsync(environment, width, height);
+            var core = new CoreWebView2(devTools);
             try
             {
-                var core = new CoreWebView2(devTools);
-                devTools.Event = (method, data, session) => post(() => core.OnEvent(method, data, session));
-                var targets = (await devTools.Send("Target.getTargets"))["targetInfos"] as object[] ?? new object[0];
-                core.target = targets.OfType<Dictionary<string, object>>().Where(info => Text(info, "type") == "page").Select(info => Text(info, "targetId")).FirstOrDefault()
-                    ?? Text(await devTools.Send("Target.createTarget", new { url = "about:blank" }), "targetId");
+                core.events = (method, data, session) => post(() => core.OnEvent(method, data, session));
+                devTools.Event += core.events;
+                // A window of its own keeps the page shown and painted beside the other controls'.
+                core.target = Text(await devTools.Send("Target.createTarget", new { url = "about:blank", newWindow = true, width, height }), "targetId");
                 core.session = Text(await devTools.Send("Target.attachToTarget", new { targetId = core.target, flatten = true }), "sessionId");
                 var page = core.session;
                 await Task.WhenAll(
@@ -85,7 +91,7 @@ namespace Microsoft.Web.WebView2.Core
                     core.Resize(width, height),
                     devTools.Send("Page.startScreencast", new { format = "jpeg", quality = 90 }, page),
                     // New windows attach paused, so none loads anything before NewWindowRequested.
-                    devTools.Send("Target.setAutoAttach", AutoAttach),
+                    devTools.Send("Target.setAutoAttach", new { autoAttach = true, waitForDebuggerOnStart = true, flatten = true, filter = new[] { new { type = "page" } } }),
                     // Frames of other sites run apart from the page: they attach paused too.
                     devTools.Send("Target.setAutoAttach", AutoAttach, page),
                     // Chromium saves no download: the program's handlers cancel every one.
@@ -93,7 +99,7 @@ namespace Microsoft.Web.WebView2.Core
                 await core.ApplyBridge();
                 return core;
             }
-            catch { devTools.Dispose(); throw; }
+            catch { core.Close(); throw; }
         }
 
         internal Task Resize(int width, int height)
@@ -106,9 +112,12 @@ namespace Microsoft.Web.WebView2.Core
             _ = devTools.Send(method, parameters, session);
         }
 
+        // The page goes with its control; Chromium ends when no other control uses it.
         internal void Close()
         {
-            devTools.Dispose();
+            devTools.Event -= events;
+            if (target != null) _ = devTools.Send("Target.closeTarget", new { targetId = target });
+            devTools.Release();
         }
 
         // Like the real setting, a change reaches the page from its next navigation on.
@@ -168,8 +177,23 @@ namespace Microsoft.Web.WebView2.Core
             _ = devTools.Send("Runtime.evaluate", new { expression }, session);
         }
 
+        // Every control on the browser hears all of its events: each keeps to its own page, what is
+        // attached under it and the windows its page opens; nothing is its own before its page is.
+        private bool Mine(string method, Dictionary<string, object> data, string from)
+        {
+            if (target == null) return false;
+            if (from != null) return from == session || children.Contains(from);
+            if (method == "Target.attachedToTarget") return Text(Get(data, "targetInfo"), "openerId") == target;
+            return method == "Browser.downloadWillBegin" && Text(data, "frameId") == target;
+        }
+
         private void OnEvent(string method, Dictionary<string, object> data, string from)
         {
+            // A page that no page opened is one a control made itself: it runs even when another
+            // control's auto-attach holds it paused.
+            if (from == null && method == "Target.attachedToTarget" && Text(Get(data, "targetInfo"), "openerId") == null)
+                _ = devTools.Send("Runtime.runIfWaitingForDebugger", null, Text(data, "sessionId"));
+            if (!Mine(method, data, from)) return;
             switch (method)
             {
                 case "Fetch.requestPaused":
@@ -181,7 +205,12 @@ namespace Microsoft.Web.WebView2.Core
                     break;
                 case "Page.frameNavigated":
                     var frame = Get(data, "frame");
-                    if (Text(frame, "id") == target) source = Text(frame, "url") + Text(frame, "urlFragment");
+                    if (Text(frame, "id") != target) break;
+                    source = Text(frame, "url") + Text(frame, "urlFragment");
+                    // The control's history begins with its first page, as in WebView2: going back
+                    // never reaches the blank page the stand-in starts on.
+                    if (!started && source != "about:blank") _ = devTools.Send("Page.resetNavigationHistory", null, session);
+                    started |= source != "about:blank";
                     break;
                 case "Page.navigatedWithinDocument":
                     if (Text(data, "frameId") == target) source = Text(data, "url");
@@ -245,6 +274,7 @@ namespace Microsoft.Web.WebView2.Core
             var child = Text(data, "sessionId");
             if (Text(info, "targetId") == target) return;
             var window = Text(info, "type") == "page";
+            children.Add(child);
             if (window)
             {
                 NewWindowRequested?.Invoke(this, new CoreWebView2NewWindowRequestedEventArgs { Uri = Text(info, "url") });

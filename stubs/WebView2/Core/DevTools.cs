@@ -1,6 +1,8 @@
 /*
  * Stand-in for the WebView2 runtime that drives Debian's Chromium: starts headless Chromium on the
- * profile folder and speaks its DevTools protocol (JSON commands and events over a WebSocket).
+ * profile folder and speaks its DevTools protocol (JSON commands and events over a WebSocket). As
+ * with the real runtime's browser process, every control on one profile folder shares one Chromium,
+ * which ends when the last of them closes.
  */
 using System;
 using System.Collections.Generic;
@@ -16,21 +18,62 @@ namespace Microsoft.Web.WebView2.Core
 {
     internal sealed class DevTools : IDisposable
     {
+        // The running Chromium of each profile folder; a second Chromium on a folder that one holds
+        // would only hand over to it and end.
+        private static readonly Dictionary<string, DevTools> Browsers = new Dictionary<string, DevTools>();
+        private static readonly SemaphoreSlim Opening = new SemaphoreSlim(1);
         private readonly Process process;
         private readonly ClientWebSocket socket = new ClientWebSocket();
         private readonly SemaphoreSlim sending = new SemaphoreSlim(1);
         private readonly Dictionary<int, TaskCompletionSource<Dictionary<string, object>>> pending = new Dictionary<int, TaskCompletionSource<Dictionary<string, object>>>();
         private int lastId;
         private bool closed;
-        // Receives every event (method, params, sessionId) on the receiving thread.
-        internal Action<string, Dictionary<string, object>, string> Event;
+        private string folder;
+        private int users;
+        // Every control on this Chromium receives every event (method, params, sessionId) on the
+        // receiving thread.
+        internal event Action<string, Dictionary<string, object>, string> Event;
 
         private DevTools(Process process)
         {
             this.process = process;
         }
 
-        internal static async Task<DevTools> StartAsync(CoreWebView2Environment environment, int width, int height)
+        // The Chromium that runs on the environment's profile folder, started when none runs there
+        // yet; each control that opens it releases it when it closes.
+        internal static async Task<DevTools> OpenAsync(CoreWebView2Environment environment, int width, int height)
+        {
+            await Opening.WaitAsync();
+            try
+            {
+                DevTools devTools;
+                lock (Browsers)
+                    if (Browsers.TryGetValue(environment.UserDataFolder, out devTools) && !devTools.closed && !devTools.process.HasExited)
+                    {
+                        devTools.users++;
+                        return devTools;
+                    }
+                devTools = await StartAsync(environment, width, height);
+                devTools.folder = environment.UserDataFolder;
+                devTools.users = 1;
+                lock (Browsers) Browsers[devTools.folder] = devTools;
+                return devTools;
+            }
+            finally { Opening.Release(); }
+        }
+
+        internal void Release()
+        {
+            lock (Browsers)
+            {
+                if (--users > 0) return;
+                DevTools current;
+                if (Browsers.TryGetValue(folder, out current) && current == this) Browsers.Remove(folder);
+            }
+            Dispose();
+        }
+
+        private static async Task<DevTools> StartAsync(CoreWebView2Environment environment, int width, int height)
         {
             Directory.CreateDirectory(environment.UserDataFolder);
             // The switches these machines need: no sandbox (root, no user namespaces), no GPU, and
