@@ -209,8 +209,9 @@ namespace Microsoft.Web.WebView2.Core
                     source = Text(frame, "url") + Text(frame, "urlFragment");
                     // The control's history begins with its first page, as in WebView2: going back
                     // never reaches the blank page the stand-in starts on.
-                    if (!started && source != "about:blank") _ = devTools.Send("Page.resetNavigationHistory", null, session);
-                    started |= source != "about:blank";
+                    if (started || source == "about:blank") break;
+                    started = true;
+                    _ = devTools.Send("Page.resetNavigationHistory", null, session);
                     break;
                 case "Page.navigatedWithinDocument":
                     if (Text(data, "frameId") == target) source = Text(data, "url");
