@@ -306,12 +306,12 @@ namespace RalleVan.Live
         /// </summary>
         private async Task<object> PoolsAsync(Dictionary<string, object> args, bool preview) {
             if (mutating) throw new InvalidOperationException("Aguarde a conclusão da operação em andamento.");
+            if (preview) pending = null;
             List<string> targets = RequestedTargets(args);
             string password = Password(args);
             var output = new List<Dictionary<string, object>>();
             var batch = preview ? new PendingBatch() : null;
             var destinations = preview ? PoolPlanner.Parse(args) : null;
-            if (preview) pending = null;
             mutating = true;
             try {
                 foreach (string ip in targets) {

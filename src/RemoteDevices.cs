@@ -106,8 +106,14 @@ namespace RalleVan.Live
                 KnownDevice previous;
                 known.TryGetValue(id, out previous);
                 // Passes the identity stored by an earlier connect to this id, or null on the
-                // first connect.
-                Dictionary<string, object> identity = await api.ConnectRemoteAsync(origin, secret, token, previous == null ? null : previous.Identity).ConfigureAwait(false);
+                // first connect. The await resumes on the caller's thread, because known and busy
+                // are plain collections that the window's other requests touch there.
+                Dictionary<string, object> identity = await api.ConnectRemoteAsync(origin, secret, token, previous == null ? null : previous.Identity);
+                // Checked again, because another new address may have been stored while this one
+                // was connecting.
+                if (!known.ContainsKey(id) && known.Count >= 16) {
+                    throw new InvalidOperationException("O Toolkit acompanha até 16 conexões externas por sessão.");
+                }
                 string serial = Payload.Text(identity, "identity");
                 // The password is kept only when an identity came back, and autoRefresh below
                 // reports the same condition.
@@ -130,7 +136,7 @@ namespace RalleVan.Live
             {
                 try
                 {
-                    Dictionary<string, object> detail = await api.ConnectRemoteAsync(device.Origin, device.Password, token, device.Identity).ConfigureAwait(false);
+                    Dictionary<string, object> detail = await api.ConnectRemoteAsync(device.Origin, device.Password, token, device.Identity);
                     return Payload.Obj(new object[] { "id", id, "device", detail });
                 }
                 catch (UnauthorizedAccessException)

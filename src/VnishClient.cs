@@ -661,7 +661,10 @@ namespace RalleVan.Live {
                 (HashrateUnit(info).Length > 0 && HasAlgorithm(info) &&
                     Text(info, "platform").Trim().Length > 0);
             bool hasReadableModel = IdentifiesModel(info);
-            if (hasReadableModel && suppliesMetric) { return info; }
+            if (hasReadableModel && suppliesMetric) {
+                info["toolkit_read_only"] = !hasModelIdentity;
+                return info;
+            }
             try {
                 Dictionary<string, object> modelData = Unwrap(await RequestAsync(
                     session, "model", null, timeout, token).ConfigureAwait(false), "full_name", "model");
@@ -683,9 +686,8 @@ namespace RalleVan.Live {
             // A device matching neither the strict nor the readable model pattern is not treated
             // as a miner.
             if (!hasModelIdentity && !hasReadableModel) { return null; }
-            // Marks devices whose model matched only the loose pattern. Device reports this as
-            // readOnly. Infos returned early above never get this key, and they read as not
-            // read-only.
+            // Marks devices whose model matched only the loose pattern, here and in the early
+            // return above. Device reports this as readOnly.
             info["toolkit_read_only"] = !hasModelIdentity;
             return info;
         }

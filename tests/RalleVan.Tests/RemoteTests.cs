@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
@@ -36,6 +37,47 @@ namespace RalleVan.Tests
                 Assert.True((bool)((Dictionary<string, object>)remote.Remove(id))["removed"]);
                 var gone = await Assert.ThrowsAsync<InvalidOperationException>(() => remote.RefreshAsync(id));
                 Assert.Equal("Conecte a ASIC externa para continuar.", gone.Message);
+            }
+        }
+
+        // Runs what is posted to it on the one thread that drains the queue, as a window's
+        // message loop does.
+        private sealed class Loop : SynchronizationContext
+        {
+            internal readonly BlockingCollection<Action> Queue = new BlockingCollection<Action>();
+            public override void Post(SendOrPostCallback work, object state) { Queue.Add(() => work(state)); }
+        }
+
+        // LiveWindow calls RemoteDevices on its message loop, where its other requests touch the
+        // same device map and busy set, so a connect and a refresh must end on that thread.
+        [Fact]
+        public void RemoteAddAndRefreshEndOnTheWindowThread()
+        {
+            using (var api = new VnishClient())
+            {
+                var remote = new RemoteDevices(api, CancellationToken.None);
+                var loop = new Loop();
+                var ended = new List<int>(); Exception failure = null;
+                Action<Task> record = call => call.ContinueWith(done => ended.Add(Thread.CurrentThread.ManagedThreadId), TaskContinuationOptions.ExecuteSynchronously);
+                loop.Queue.Add(async delegate {
+                    try {
+                        var add = remote.AddAsync(Payload.Obj("host", Host, "port", "8443", "password", Password()));
+                        record(add);
+                        var refresh = remote.RefreshAsync((string)((Dictionary<string, object>)await add)["id"]);
+                        record(refresh);
+                        await refresh;
+                    }
+                    catch (Exception error) { failure = error; }
+                    finally { loop.Queue.CompleteAdding(); }
+                });
+                var window = new Thread(delegate() {
+                    SynchronizationContext.SetSynchronizationContext(loop);
+                    foreach (Action work in loop.Queue.GetConsumingEnumerable()) work();
+                });
+                window.Start();
+                window.Join();
+                Assert.Null(failure);
+                Assert.Equal(new[] { window.ManagedThreadId, window.ManagedThreadId }, ended);
             }
         }
 
