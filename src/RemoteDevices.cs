@@ -8,6 +8,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -95,7 +96,8 @@ namespace RalleVan.Live
                 throw new InvalidOperationException("Informe a senha VNISH da ASIC externa.");
             }
             // Reconnecting an address that is already tracked is allowed even when 16 are held.
-            if (!known.ContainsKey(id) && known.Count >= 16) {
+            // New addresses still connecting count too, so two overlapping connects can't pass 16.
+            if (!known.ContainsKey(id) && known.Count + busy.Count(pending => !known.ContainsKey(pending)) >= 16) {
                 throw new InvalidOperationException("O Toolkit acompanha até 16 conexões externas por sessão.");
             }
             if (!busy.Add(id)) {
@@ -109,11 +111,6 @@ namespace RalleVan.Live
                 // first connect. The await resumes on the caller's thread, because known and busy
                 // are plain collections that the window's other requests touch there.
                 Dictionary<string, object> identity = await api.ConnectRemoteAsync(origin, secret, token, previous == null ? null : previous.Identity);
-                // Checked again, because another new address may have been stored while this one
-                // was connecting.
-                if (!known.ContainsKey(id) && known.Count >= 16) {
-                    throw new InvalidOperationException("O Toolkit acompanha até 16 conexões externas por sessão.");
-                }
                 string serial = Payload.Text(identity, "identity");
                 // The password is kept only when an identity came back, and autoRefresh below
                 // reports the same condition.
