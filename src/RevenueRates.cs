@@ -36,7 +36,7 @@ namespace RalleVan.Live
 		/// Shared instance behind Read, with redirects, cookies and credentials turned off and real
 		/// UTC time as its clock.
 		/// </summary>
-		private static readonly RevenueRates Default = new RevenueRates(new HttpClient(new HttpClientHandler{AllowAutoRedirect = false, UseCookies = false, UseDefaultCredentials = false, AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate, SslProtocols = SslProtocols.Tls12}){Timeout = TimeSpan.FromSeconds(8.0), MaxResponseContentBufferSize = RevenueRates.MaxBytes}, () => DateTime.UtcNow);
+		private static readonly RevenueRates Default = new RevenueRates(new HttpClient(new HttpClientHandler{AllowAutoRedirect = false, UseCookies = false, UseDefaultCredentials = false, AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate, SslProtocols = SslProtocols.Tls12}){Timeout = TimeSpan.FromSeconds(8.0), MaxResponseContentBufferSize = MaxBytes}, () => DateTime.UtcNow);
 		private readonly HttpClient client;
 		private readonly Func<DateTime> clock;
 		/// <summary>
@@ -60,56 +60,33 @@ namespace RalleVan.Live
 		}
 		internal async Task<object> GetAsync(CancellationToken token)
 		{
-			await this.gate.WaitAsync(token).ConfigureAwait(false);
-			Dictionary<string, object> dictionary;
+			await gate.WaitAsync(token).ConfigureAwait(false);
 			try
 			{
 				// The first call always downloads, because snapshot starts null.
-				if (this.snapshot != null && this.clock() < this.nextRequest)
+				if (snapshot != null && clock() < nextRequest)
 				{
-					dictionary = this.snapshot;
+					return snapshot;
 				}
 				else
 				{
 					// Both requests start before either is awaited, so they run in parallel.
-					Task<object> t = this.Download("https://mempool.space/api/v1/prices", token);
-					Task<RevenueRates.Ticker> t2 = this.ReadTicker("USDT-BRL", token);
-					IDictionary<string, object> dictionary2 = await t.ConfigureAwait(false) as IDictionary<string, object>;
-					DateTime? dateTime = this.ReadTime(Payload.Value(dictionary2, "time"));
+					Task<object> mempoolDownload = Download(MempoolUrl, token);
+					Task<Ticker> usdtRead = ReadTicker("USDT-BRL", token);
+					IDictionary<string, object> mempool = await mempoolDownload.ConfigureAwait(false) as IDictionary<string, object>;
+					DateTime? mempoolAt = ReadTime(Payload.Value(mempool, "time"));
 					// A missing or out-of-window mempool time discards both of its prices.
-					double? btc = dateTime.HasValue ? RevenueRates.ReadPositive(Payload.Value(dictionary2, "USD")) : null;
-					double? brl = dateTime.HasValue ? RevenueRates.ReadPositive(Payload.Value(dictionary2, "BRL")) : null;
-					RevenueRates.Ticker tbtc;
-					if (brl.HasValue)
+					double? btc = mempoolAt.HasValue ? ReadPositive(Payload.Value(mempool, "USD")) : null;
+					double? brl = mempoolAt.HasValue ? ReadPositive(Payload.Value(mempool, "BRL")) : null;
+					Ticker btcTicker = brl.HasValue ? null : await ReadTicker("BTC-BRL", token).ConfigureAwait(false);
+					Ticker usdtTicker = await usdtRead.ConfigureAwait(false);
+					if (btcTicker != null)
 					{
-						tbtc = null;
+						brl = btcTicker.Price;
 					}
-					else
-					{
-						tbtc = await this.ReadTicker("BTC-BRL", token).ConfigureAwait(false);
-					}
-					RevenueRates.Ticker tbtc2 = tbtc;
-					RevenueRates.Ticker t2usdt = await t2.ConfigureAwait(false);
-					RevenueRates.Ticker tusdt = t2usdt;
-					if (tbtc2 != null)
-					{
-						brl = new double?(tbtc2.Price);
-					}
-					double? num = brl;
-					double? num2 = btc;
-					double? num3;
 					// Example: a real price of 300000 divided by a dollar price of 60000 gives 5.0
 					// reais per dollar.
-					if (!(num.HasValue & num2.HasValue))
-					{
-						num = null;
-						num3 = num;
-					}
-					else
-					{
-						num3 = num / num2;
-					}
-					double? usd = num3;
+					double? usd = brl / btc;
 					// A very small dollar price can push the quotient to infinity, which is
 					// dropped here.
 					if (usd.HasValue && (usd.Value <= 0.0 || double.IsInfinity(usd.Value)))
@@ -118,128 +95,91 @@ namespace RalleVan.Live
 					}
 					// mempool.space counts as a source only if its real price was used directly or
 					// its dollar price fed usd.
-					bool flag3 = brl.HasValue && tbtc2 == null || usd.HasValue;
-					bool flag4 = tbtc2 != null || tusdt != null;
+					bool fromMempool = brl.HasValue && btcTicker == null || usd.HasValue;
+					bool fromMercadoBitcoin = btcTicker != null || usdtTicker != null;
 					// Collects the timestamps of the quotes actually used; after sorting,
 					// observedAt is the oldest, in round-trip "o" format.
-					List<DateTime> list = new List<DateTime>();
-					if (flag3 && dateTime.HasValue)
+					List<DateTime> observed = new List<DateTime>();
+					if (fromMempool && mempoolAt.HasValue)
 					{
-						list.Add(dateTime.Value);
+						observed.Add(mempoolAt.Value);
 					}
-					if (tbtc2 != null)
+					if (btcTicker != null)
 					{
-						list.Add(tbtc2.At);
+						observed.Add(btcTicker.At);
 					}
-					if (tusdt != null)
+					if (usdtTicker != null)
 					{
-						list.Add(tusdt.At);
+						observed.Add(usdtTicker.At);
 					}
-					list.Sort();
+					observed.Sort();
 					// Arguments alternate key and value; source is empty when no service
 					// contributed.
-					this.snapshot = Payload.Obj(new object[]
-					{
+					snapshot = Payload.Obj(
 						"btcBrl",
 						brl,
 						"usdBrl",
 						usd,
 						"usdtBrl",
-						(tusdt != null) ? new double?(tusdt.Price) : null,
+						(usdtTicker != null) ? (double?)usdtTicker.Price : null,
 						"observedAt",
-						(list.Count > 0) ? list[0].ToString("o") : null,
+						(observed.Count > 0) ? observed[0].ToString("o") : null,
 						"source",
-						(flag3 && flag4) ? "mempool.space + Mercado Bitcoin" : (flag3 ? "mempool.space" : (flag4 ? "Mercado Bitcoin" : ""))
-					});
+						(fromMempool && fromMercadoBitcoin) ? "mempool.space + Mercado Bitcoin" : (fromMempool ? "mempool.space" : (fromMercadoBitcoin ? "Mercado Bitcoin" : ""))
+					);
 					// All three values present gives a 5 minute refresh; any missing one retries
 					// after 1 minute.
-					this.nextRequest = this.clock().AddMinutes((double)((brl.HasValue && usd.HasValue && tusdt != null) ? 5 : 1));
-					dictionary = this.snapshot;
+					nextRequest = clock().AddMinutes((brl.HasValue && usd.HasValue && usdtTicker != null) ? 5 : 1);
+					return snapshot;
 				}
 			}
 			finally
 			{
 				// Runs in finally so a failed refresh does not leave later callers blocked.
-				this.gate.Release();
+				gate.Release();
 			}
-			return dictionary;
 		}
-		private async Task<RevenueRates.Ticker> ReadTicker(string pair, CancellationToken token)
+		private async Task<Ticker> ReadTicker(string pair, CancellationToken token)
 		{
-			object[] array = await this.Download("https://api.mercadobitcoin.net/api/v4/tickers?symbols=" + pair, token).ConfigureAwait(false) as object[];
-			RevenueRates.Ticker result;
+			object[] tickers = await Download(TickerUrl + pair, token).ConfigureAwait(false) as object[];
 			// The reply must be an array of exactly one entry whose pair matches the requested
 			// one.
-			if (array == null || array.Length != 1)
+			if (tickers == null || tickers.Length != 1)
 			{
-				result = null;
+				return null;
 			}
-			else
+			IDictionary<string, object> ticker = tickers[0] as IDictionary<string, object>;
+			if (Payload.Text(ticker, "pair") != pair)
 			{
-				IDictionary<string, object> dictionary = array[0] as IDictionary<string, object>;
-				if (Payload.Text(dictionary, "pair") != pair)
-				{
-					result = null;
-				}
-				else
-				{
-					double? num = RevenueRates.ReadPositive(Payload.Value(dictionary, "last"));
-					DateTime? dateTime = this.ReadTime(Payload.Value(dictionary, "date"));
-					RevenueRates.Ticker ticker;
-					if (!num.HasValue || !dateTime.HasValue)
-					{
-						ticker = null;
-					}
-					else
-					{
-						RevenueRates.Ticker ticker2 = new RevenueRates.Ticker();
-						ticker2.Price = num.Value;
-						ticker2.At = dateTime.Value;
-						ticker = ticker2;
-					}
-					result = ticker;
-				}
+				return null;
 			}
-			return result;
+			double? price = ReadPositive(Payload.Value(ticker, "last"));
+			DateTime? at = ReadTime(Payload.Value(ticker, "date"));
+			if (!price.HasValue || !at.HasValue)
+			{
+				return null;
+			}
+			return new Ticker { Price = price.Value, At = at.Value };
 		}
 		private async Task<object> Download(string url, CancellationToken token)
 		{
 			try
 			{
-				HttpResponseMessage response = await this.client.GetAsync(url, token).ConfigureAwait(false);
-				object result2;
-				try
+				using (HttpResponseMessage response = await client.GetAsync(url, token).ConfigureAwait(false))
 				{
 					// A non-success status throws HttpRequestException, which the catch below
 					// turns into null.
 					response.EnsureSuccessStatusCode();
 					string text = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-					string input = text;
-					JavaScriptSerializer javaScriptSerializer = new JavaScriptSerializer();
-					javaScriptSerializer.MaxJsonLength = 49152;
-					javaScriptSerializer.RecursionLimit = 20;
-					result2 = javaScriptSerializer.DeserializeObject(input);
+					JavaScriptSerializer serializer = new JavaScriptSerializer { MaxJsonLength = MaxBytes, RecursionLimit = 20 };
+					return serializer.DeserializeObject(text);
 				}
-				finally
-				{
-					if (response != null)
-					{
-						((IDisposable)response).Dispose();
-					}
-				}
-				return result2;
 			}
 			catch (Exception ex) when (!token.IsCancellationRequested)
 			{
-				Exception ex2 = ex;
 				// If the caller's token is cancelled, the exception propagates. Otherwise
 				// timeouts, HTTP and parsing errors return null, and anything else is rethrown.
-				bool flag = ex2 is HttpRequestException || ex2 is OperationCanceledException || ex2 is InvalidOperationException || ex2 is ArgumentException || ex2 is FormatException;
-				if (!flag)
-				{
-					flag = (ex2 is OverflowException);
-				}
-				if (!flag)
+				if (!(ex is HttpRequestException || ex is OperationCanceledException || ex is InvalidOperationException || ex is ArgumentException || ex is FormatException || ex is OverflowException))
 				{
 					throw;
 				}
@@ -248,29 +188,29 @@ namespace RalleVan.Live
 		}
 		private DateTime? ReadTime(object value)
 		{
-			double? num = RevenueRates.ReadPositive(value);
-			if (!num.HasValue)
+			double? number = ReadPositive(value);
+			if (!number.HasValue)
 			{
 				return null;
 			}
-			double num2 = num.Value;
+			double seconds = number.Value;
 			// Converts to seconds: values of at least 1e17 are divided by 1e9, and values of at
 			// least 1e12 by 1e3, so 1.2e12 becomes 1.2e9.
-			if (num2 >= 1E+17)
+			if (seconds >= 1E+17)
 			{
-				num2 /= 1000000000.0;
+				seconds /= 1000000000.0;
 			}
-			else if (num2 >= 1E+12)
+			else if (seconds >= 1E+12)
 			{
-				num2 /= 1000.0;
+				seconds /= 1000.0;
 			}
-			double totalSeconds = (this.clock() - RevenueRates.Epoch).TotalSeconds;
+			double now = (clock() - Epoch).TotalSeconds;
 			// Accepts times from three hours before the clock up to 300 seconds after it.
-			if (num2 < totalSeconds - RevenueRates.MaxQuoteAge.TotalSeconds || num2 > totalSeconds + 300.0)
+			if (seconds < now - MaxQuoteAge.TotalSeconds || seconds > now + 300.0)
 			{
 				return null;
 			}
-			return new DateTime?(RevenueRates.Epoch.AddSeconds(num2));
+			return Epoch.AddSeconds(seconds);
 		}
 		private static double? ReadPositive(object value)
 		{
@@ -282,7 +222,7 @@ namespace RalleVan.Live
 			{
 				return null;
 			}
-			return new double?(num);
+			return num;
 		}
 		/// <summary>
 		/// The validated price and time of one ticker.
