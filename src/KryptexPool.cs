@@ -8,11 +8,9 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Collections;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Runtime.InteropServices;
 using System.Security.Authentication;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -39,7 +37,7 @@ namespace RalleVan.Live {
         /// </summary>
         private readonly SemaphoreSlim gate = new SemaphoreSlim(1, 1);
         private Dictionary<string, object> cached;
-        private string cachedCode;
+        private string cachedKey;
         private DateTime cachedThrough;
         private static readonly HashSet<string> Coins = new HashSet<string>(new[] { "btc", "bch", "bsv", "fb", "quai-sha256", "xec", "dgb" }, StringComparer.Ordinal);
         /// <summary>
@@ -53,19 +51,19 @@ namespace RalleVan.Live {
         private static HttpClient CreateClient() {
             // Redirects are not followed, so a 3xx answer fails the status-200 check in
             // ReadJsonAsync and yields null.
-            var h = new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false, UseDefaultCredentials = false, SslProtocols = SslProtocols.Tls12, AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate };
-            var c = new HttpClient(h) { Timeout = TimeSpan.FromSeconds(10), MaxResponseContentBufferSize = ResponseLimit };
-            c.DefaultRequestHeaders.Accept.ParseAdd("application/json"); return c;
+            var handler = new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false, UseDefaultCredentials = false, SslProtocols = SslProtocols.Tls12, AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate };
+            var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(10), MaxResponseContentBufferSize = ResponseLimit };
+            client.DefaultRequestHeaders.Accept.ParseAdd("application/json"); return client;
         }
         internal async Task<Dictionary<string, object>> ReadAsync(string coin, string account, CancellationToken token) {
             coin = (coin ?? "").Trim().ToLowerInvariant(); account = (account ?? "").Trim();
             if (!Coins.Contains(coin) || !AddressPattern.IsMatch(account)) throw new InvalidOperationException("Informe a moeda e o endereço de mineração ou nome de usuário Kryptex.");
-            string code = coin + ":" + account;
+            string key = coin + ":" + account;
             await gate.WaitAsync(token).ConfigureAwait(false);
             try {
                 // The cached dictionary instance itself is returned while UtcNow is before
                 // cachedThrough.
-                if (cached != null && cachedCode == code && DateTime.UtcNow < cachedThrough) return cached;
+                if (cached != null && cachedKey == key && DateTime.UtcNow < cachedThrough) return cached;
                 string owner = Uri.EscapeDataString(account);
                 Task<IDictionary<string, object>> workersTask = ReadJsonAsync(coin + "/api/v3/miner/workers/" + owner, token);
                 Task<IDictionary<string, object>> balanceTask = ReadJsonAsync(coin + "/api/v1/miner/balance/" + owner, token);
@@ -78,22 +76,22 @@ namespace RalleVan.Live {
                 object[] results = Payload.Value(workers, "results") as object[];
                 // Keeps workers whose name has 1 to 180 characters and stops adding at 1000 rows,
                 // so workersTotal, taken from "count", can exceed the list length.
-                if (results != null) foreach (object row in results) { IDictionary<string, object> d = row as IDictionary<string, object>; string n = Payload.Text(d, "worker"); if (n.Length > 0 && n.Length <= 180 && rows.Count < 1000) rows.Add(Payload.Obj("name", n, "scheme", Payload.Text(d, "scheme"), "hashrateHs", Number(d, "hashrate"), "shares", Number(d, "shares"), "lastShare", Number(d, "last_share"))); }
+                if (results != null) foreach (object row in results) { IDictionary<string, object> worker = row as IDictionary<string, object>; string name = Payload.Text(worker, "worker"); if (name.Length > 0 && name.Length <= 180 && rows.Count < 1000) rows.Add(Payload.Obj("name", name, "scheme", Payload.Text(worker, "scheme"), "hashrateHs", Number(worker, "hashrate"), "shares", Number(worker, "shares"), "lastShare", Number(worker, "last_share"))); }
                 double? confirmed = Number(balance, "confirmed"), unconfirmed = Number(balance, "unconfirmed"), threshold = Number(balance, "threshold"), paid = Number(payouts, "paid");
                 // Fails only when every source is empty. A balance-only answer still yields a
                 // result, with an empty worker list and workersAnswered false.
                 if (results == null && !confirmed.HasValue && !unconfirmed.HasValue && !threshold.HasValue && !paid.HasValue) throw new InvalidOperationException("A Kryptex não retornou dados para este cadastro. Confira a moeda e o identificador e tente novamente.");
                 cached = Payload.Obj("coin", coin, "workers", rows, "workersAnswered", results != null, "workersTotal", Number(workers, "count"), "confirmed", confirmed, "unconfirmed", unconfirmed, "threshold", threshold, "paid", paid, "observedAt", DateTime.UtcNow.ToString("o", System.Globalization.CultureInfo.InvariantCulture));
                 // The 20-second cache lifetime starts after all three requests have finished.
-                cachedCode = code; cachedThrough = DateTime.UtcNow.AddSeconds(20);
+                cachedKey = key; cachedThrough = DateTime.UtcNow.AddSeconds(20);
                 return cached;
             } finally { gate.Release(); }
         }
         private async Task<IDictionary<string, object>> ReadJsonAsync(string route, CancellationToken token) {
             try {
-                using (HttpResponseMessage r = await http.GetAsync(Origin + route, token).ConfigureAwait(false)) {
-                    if (r.StatusCode != HttpStatusCode.OK || (r.Content.Headers.ContentLength.HasValue && r.Content.Headers.ContentLength.Value > ResponseLimit)) return null;
-                    string raw = await r.Content.ReadAsStringAsync().ConfigureAwait(false);
+                using (HttpResponseMessage response = await http.GetAsync(Origin + route, token).ConfigureAwait(false)) {
+                    if (response.StatusCode != HttpStatusCode.OK || (response.Content.Headers.ContentLength.HasValue && response.Content.Headers.ContentLength.Value > ResponseLimit)) return null;
+                    string raw = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                     var serializer = new JavaScriptSerializer { MaxJsonLength = ResponseLimit, RecursionLimit = 25 };
                     return serializer.DeserializeObject(raw) as IDictionary<string, object>;
                 }
@@ -110,10 +108,10 @@ namespace RalleVan.Live {
             // Only boxed numeric types count. A quoted value such as "12.5" arrives as a string
             // and yields null.
             if (!(value is int || value is double || value is long || value is decimal)) return null;
-            double n = Convert.ToDouble(value, System.Globalization.CultureInfo.InvariantCulture);
+            double number = Convert.ToDouble(value, System.Globalization.CultureInfo.InvariantCulture);
             // Negative, NaN and infinite values become null, so -3 reads as absent rather than
             // zero.
-            return !double.IsInfinity(n) && !double.IsNaN(n) && n >= 0 ? (double?)n : null;
+            return !double.IsInfinity(number) && !double.IsNaN(number) && number >= 0 ? (double?)number : null;
         }
     }
 }
