@@ -63,15 +63,15 @@ namespace RalleVan.Live
                     throw new InvalidOperationException("Informe apenas o IP ou domínio, sem URL ou faixa de rede.");
                 }
             }
-            IPAddress addr;
-            if (IPAddress.TryParse(value, out addr))
+            IPAddress address;
+            if (IPAddress.TryParse(value, out address))
             {
                 // Requiring the canonical text rejects shorthand that TryParse accepts, such as
                 // "10.1", which parses to 10.0.0.1.
-                if (addr.AddressFamily != AddressFamily.InterNetwork || addr.ToString() != value) {
+                if (address.AddressFamily != AddressFamily.InterNetwork || address.ToString() != value) {
                     throw new InvalidOperationException("Informe um IPv4 fixo válido.");
                 }
-                byte[] bytes = addr.GetAddressBytes();
+                byte[] bytes = address.GetAddressBytes();
                 // Rejects a first octet of 0, loopback 127, 224 and above, and link-local 169.254.
                 // Private ranges such as 10.x still pass.
                 if (bytes[0] == 0 || bytes[0] == 127 || bytes[0] >= 224 || (bytes[0] == 169 && bytes[1] == 254)) {
@@ -110,12 +110,12 @@ namespace RalleVan.Live
                 // Passes the identity stored by an earlier connect to this id, or null on the
                 // first connect. The await resumes on the caller's thread, because known and busy
                 // are plain collections that the window's other requests touch there.
-                Dictionary<string, object> identity = await api.ConnectRemoteAsync(origin, secret, token, previous == null ? null : previous.Identity);
-                string serial = Payload.Text(identity, "identity");
+                Dictionary<string, object> device = await api.ConnectRemoteAsync(origin, secret, token, previous == null ? null : previous.Identity);
+                string identity = Payload.Text(device, "identity");
                 // The password is kept only when an identity came back, and autoRefresh below
                 // reports the same condition.
-                known[id] = new KnownDevice { Origin = origin, Identity = serial, Password = serial.Length > 0 ? secret : null };
-                return Payload.Obj(new object[] { "id", id, "host", origin.Host, "port", origin.Port, "device", identity, "autoRefresh", serial.Length > 0 });
+                known[id] = new KnownDevice { Origin = origin, Identity = identity, Password = identity.Length > 0 ? secret : null };
+                return Payload.Obj("id", id, "host", origin.Host, "port", origin.Port, "device", device, "autoRefresh", identity.Length > 0);
             }
             finally { busy.Remove(id); }
         }
@@ -134,7 +134,7 @@ namespace RalleVan.Live
                 try
                 {
                     Dictionary<string, object> detail = await api.ConnectRemoteAsync(device.Origin, device.Password, token, device.Identity);
-                    return Payload.Obj(new object[] { "id", id, "device", detail });
+                    return Payload.Obj("id", id, "device", detail);
                 }
                 catch (UnauthorizedAccessException)
                 {
@@ -153,7 +153,7 @@ namespace RalleVan.Live
             if (busy.Contains(id)) {
                 throw new InvalidOperationException("Aguarde a leitura atual desse endereço.");
             }
-            return Payload.Obj(new object[] { "removed", known.Remove(id) });
+            return Payload.Obj("removed", known.Remove(id));
         }
 
         internal Uri Panel(string id)
