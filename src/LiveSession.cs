@@ -337,11 +337,11 @@ namespace RalleVan.Live
                         try { current = await api.ReadPoolsAsync(ip, credential, lifetime, stableIdentity); }
                         catch (UnauthorizedAccessException) { if (access != null) RefusePoolCredential(access, credential, stored); throw; }
                         if (!preview) { output.Add(Payload.Obj("ip", ip, "slots", current)); continue; }
-                        PoolPlan pool = PoolPlanner.Build(current, destinations);
-                        output.Add(Payload.Obj("ip", ip, "changes", pool.Items));
+                        PoolPlan plan = PoolPlanner.Build(current, destinations);
+                        output.Add(Payload.Obj("ip", ip, "changes", plan.Items));
                         // Only devices with at least one change join the batch; devices without
                         // changes are still listed in the output.
-                        if (pool.Changed > 0) batch.Devices.Add(new PendingDevice { Ip = ip, Password = credential, Identity = verified, Plan = pool });
+                        if (plan.Changed > 0) batch.Devices.Add(new PendingDevice { Ip = ip, Password = credential, Identity = verified, Plan = plan });
                     } catch (OperationCanceledException) { throw; }
                     catch (Exception ex) { output.Add(Payload.Obj("ip", ip, "error", Friendly(ex))); }
                 }
@@ -470,9 +470,8 @@ namespace RalleVan.Live
         /// null, which leads to the factory path.
         /// </summary>
         private static string VerifiedPoolCredential(PoolAccess access, string sessionPassword) {
-            string factory = access.Password;
             if (sessionPassword == access.RefusedSessionPassword) sessionPassword = null;
-            return factory == null ? sessionPassword : factory;
+            return access.Password == null ? sessionPassword : access.Password;
         }
         /// <summary>
         /// Each mark is set independently, so one refused credential can clear the remembered

@@ -6,12 +6,10 @@
  * fails. The cached result is only served while its mining data is at most 18 hours old.
  */
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Net.Http;
-using System.Net.Security;
 using System.Security.Authentication;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -122,17 +120,17 @@ namespace RalleVan.Live {
                 : 0;
             bool brl = Positive(rate);
             var currency = brl ? "BRL" : "USD";
-            var rate2 = brl ? rate : 1;
+            var multiplier = brl ? rate : 1;
             var coins = new List<Dictionary<string, object>>();
             foreach (var item in Payload.Array(mining, "coins").OfType<IDictionary<string, object>>()) {
                 var coin = Payload.Text(item, "symbol"); var name = Payload.Text(item, "name"); var algorithm = Payload.Text(item, "algorithm");
                 if (algorithm != "SHA-256" && algorithm != "SHA-256d") continue;
                 if (Payload.Text(item, "hashrate_unit") != "H/s" || Payload.Flag(item, "quiet")) continue;
                 if (!Symbol.IsMatch(coin) || name.Length == 0 || name.Length > 80) continue;
-                double price = Number(item, "price_usd") * rate2;
+                double price = Number(item, "price_usd") * multiplier;
                 // The per-H/s daily value is scaled to one TH/s: 5e-14 USD becomes 0.05 USD, or
                 // 0.25 at a rate of 5.
-                double hashprice = Number(item, "usd_per_unit_day") * 1e12 * rate2;
+                double hashprice = Number(item, "usd_per_unit_day") * 1e12 * multiplier;
                 // Number returns NaN for missing or non-numeric fields, and NaN fails Positive, so
                 // such coins are skipped.
                 if (!Positive(price) || !Positive(hashprice) || !Positive(Number(item, "hashrate"))) continue;
