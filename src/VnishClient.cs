@@ -148,7 +148,7 @@ namespace RalleVan.Live {
         /// yields a device dictionary, with authRequired set and no telemetry.
         /// </summary>
         internal async Task<Dictionary<string, object>> InspectAsync(
-                string ip, string password, System.Threading.CancellationToken token) {
+                string ip, string password, CancellationToken token) {
             Session session = CreateSession(ip);
             Dictionary<string, object> info;
             try {
@@ -164,14 +164,14 @@ namespace RalleVan.Live {
             }
             if (info == null) { return null; }
             bool authRequired = false;
-            Dictionary<string, object> failureDetails = null;
+            Dictionary<string, object> details = null;
             try {
                 if (!string.IsNullOrEmpty(password)) {
                     await UnlockAsync(session, password, token).ConfigureAwait(false);
                 }
                 // Without a password the summary read is a quick probe on the short timeout. With
                 // one it gets the full panel timeout.
-                failureDetails = await ReadAsync(
+                details = await ReadAsync(
                     session,
                     "summary",
                     string.IsNullOrEmpty(password) ? DiscoveryTimeout : PanelTimeout,
@@ -181,24 +181,24 @@ namespace RalleVan.Live {
             } catch (Exception error) {
                 if (!IsPanelError(error)) { throw; }
             }
-            // When the summary read failed, failureDetails is null and Unwrap returns null.
+            // When the summary read failed, details is null and Unwrap returns null.
             // ReadFailureDetailsAsync then does nothing, and Device reports a fallback status
             // text.
-            Dictionary<string, object> failureSummary = Unwrap(failureDetails, "miner", "summary");
-            // May add the description and failure code into failureSummary in place before Device
+            Dictionary<string, object> summary = Unwrap(details, "miner", "summary");
+            // May add the description and failure code into summary in place before Device
             // reads them.
-            await ReadFailureDetailsAsync(session, failureSummary, token).ConfigureAwait(false);
-            return Device(session.Ip, info, failureSummary, authRequired);
+            await ReadFailureDetailsAsync(session, summary, token).ConfigureAwait(false);
+            return Device(session.Ip, info, summary, authRequired);
         }
 
         internal Task<Dictionary<string, object>> ConnectAsync(
-                string ip, string password, System.Threading.CancellationToken token,
+                string ip, string password, CancellationToken token,
                 string expectedIdentity) {
             return ConnectSessionAsync(CreateSession(ip), password, token, expectedIdentity);
         }
 
         internal Task<Dictionary<string, object>> ConnectRemoteAsync(
-                Uri origin, string password, System.Threading.CancellationToken token,
+                Uri origin, string password, CancellationToken token,
                 string expectedIdentity) {
             if (origin == null || origin.Scheme != Uri.UriSchemeHttps ||
                     origin.AbsolutePath != "/" || origin.UserInfo.Length > 0) {
@@ -213,7 +213,7 @@ namespace RalleVan.Live {
         /// yields a device without telemetry.
         /// </summary>
         private async Task<Dictionary<string, object>> ConnectSessionAsync(
-                Session session, string password, System.Threading.CancellationToken token,
+                Session session, string password, CancellationToken token,
                 string expectedIdentity) {
             Dictionary<string, object> info = await ReadVerifiedInfoAsync(session,
                 expectedIdentity, token, false, true).ConfigureAwait(false);
@@ -227,9 +227,9 @@ namespace RalleVan.Live {
                 // explicitly to keep an auth failure from looking like missing telemetry.
                 if (error is UnauthorizedAccessException || !IsPanelError(error)) { throw; }
             }
-            Dictionary<string, object> failureSummary = Unwrap(details, "miner", "summary");
-            await ReadFailureDetailsAsync(session, failureSummary, token).ConfigureAwait(false);
-            return Device(session.Ip, info, failureSummary, false);
+            Dictionary<string, object> summary = Unwrap(details, "miner", "summary");
+            await ReadFailureDetailsAsync(session, summary, token).ConfigureAwait(false);
+            return Device(session.Ip, info, summary, false);
         }
 
         /// <summary>
@@ -239,7 +239,7 @@ namespace RalleVan.Live {
         /// </summary>
         private async Task ReadFailureDetailsAsync(
                 Session session, Dictionary<string, object> summary,
-                System.Threading.CancellationToken token) {
+                CancellationToken token) {
             Dictionary<string, object> miner = Map(Value(summary, "miner"));
             // A new empty map stands in when miner_status is missing, so the writes below have a
             // target.
@@ -285,7 +285,7 @@ namespace RalleVan.Live {
         /// </summary>
         internal async Task<Dictionary<string, object>> ReadGuideProfileAsync(
                 string ip, string password,
-                System.Threading.CancellationToken token, string expectedIdentity) {
+                CancellationToken token, string expectedIdentity) {
             Session session = CreateSession(ip);
             await ReadVerifiedInfoAsync(session, expectedIdentity, token).ConfigureAwait(false);
             Dictionary<string, object> current = null;
@@ -333,7 +333,7 @@ namespace RalleVan.Live {
         /// The result is always three public slots.
         /// </summary>
         internal async Task<List<Dictionary<string, object>>> ReadPoolsAsync(
-                string ip, string password, System.Threading.CancellationToken token,
+                string ip, string password, CancellationToken token,
                 string expectedIdentity = null) {
             Session session = await AuthorizedSessionAsync(ip, password, token, expectedIdentity)
                 .ConfigureAwait(false);
@@ -347,7 +347,7 @@ namespace RalleVan.Live {
         /// </summary>
         internal async Task<Dictionary<string, object>> ReadPoolInfoAsync(
                 string ip, string password, Dictionary<string, object> expected,
-                System.Threading.CancellationToken token) {
+                CancellationToken token) {
             Session session = CreateSession(ip);
             string expectedIdentity = Text(expected, "identity");
             Dictionary<string, object> current = await ReadVerifiedInfoAsync(session,
@@ -396,11 +396,11 @@ namespace RalleVan.Live {
                 // Matches on scheme, host, port and worker. Take(2) is enough to tell a unique
                 // match from an ambiguous one.
                 List<Dictionary<string, object>> matches = poolStats.Where(report =>
-                        !FlagUnclassifiedPool(report) && SamePoolReport(slot, report)).Take(2).ToList();
+                        !IsUnclassifiedPool(report) && SamePoolReport(slot, report)).Take(2).ToList();
                 // Falls back to untyped reports only when a worker is set, and then requires the
                 // URL and worker text to be exactly equal.
                 if (matches.Count == 0 && Text(slot, "worker").Length > 0) {
-                    matches = poolStats.Where(report => FlagUnclassifiedPool(report) &&
+                    matches = poolStats.Where(report => IsUnclassifiedPool(report) &&
                         SameSlot(slot, report)).Take(2).ToList();
                 }
                 if (matches.Count != 1) { continue; }
@@ -428,7 +428,7 @@ namespace RalleVan.Live {
                 string ip, string password,
                 IList<Dictionary<string, object>> expected,
                 IList<Dictionary<string, object>> replacement,
-                System.Threading.CancellationToken token, string expectedIdentity = null) {
+                CancellationToken token, string expectedIdentity = null) {
             ValidateSlots(expected);
             ValidateSlots(replacement);
             Session session = await AuthorizedSessionAsync(ip, password, token,
@@ -510,7 +510,7 @@ namespace RalleVan.Live {
         /// </summary>
         internal async Task<Dictionary<string, object>> ControlAsync(
                 string ip, string password, string command,
-                System.Threading.CancellationToken token, string expectedIdentity = null,
+                CancellationToken token, string expectedIdentity = null,
                 string rule = null, double? limit = null) {
             string endpoint;
             switch (command) {
@@ -596,7 +596,7 @@ namespace RalleVan.Live {
         /// identity before sending the password to unlock.
         /// </summary>
         private async Task<Session> AuthorizedSessionAsync(
-                string ip, string password, System.Threading.CancellationToken token,
+                string ip, string password, CancellationToken token,
                 string expectedIdentity, bool forWrite = false) {
             if (string.IsNullOrEmpty(password)) {
                 throw new UnauthorizedAccessException("Informe a senha da ASIC na sessão atual.");
@@ -614,7 +614,7 @@ namespace RalleVan.Live {
         /// </summary>
         private async Task<Dictionary<string, object>> ReadVerifiedInfoAsync(
                 Session session, string expectedIdentity,
-                System.Threading.CancellationToken token,
+                CancellationToken token,
                 bool forWrite = false, bool includeMetrics = false) {
             Dictionary<string, object> info;
             if (forWrite) {
@@ -638,7 +638,7 @@ namespace RalleVan.Live {
         /// wrappers.
         /// </summary>
         private async Task<Dictionary<string, object>> ReadInfoAsync(
-            Session session, int timeout, System.Threading.CancellationToken token) {
+            Session session, int timeout, CancellationToken token) {
             return Unwrap(
                 await RequestAsync(session, "info", null, timeout, token).ConfigureAwait(false),
                 "fw_name", "info");
@@ -651,7 +651,7 @@ namespace RalleVan.Live {
         /// fields.
         /// </summary>
         private async Task<Dictionary<string, object>> ReadDiscoveryInfoAsync(
-                Session session, int timeout, System.Threading.CancellationToken token,
+                Session session, int timeout, CancellationToken token,
                 bool includeMetrics) {
             Dictionary<string, object> info = await ReadInfoAsync(session, timeout, token)
                 .ConfigureAwait(false);
@@ -698,7 +698,7 @@ namespace RalleVan.Live {
         /// RequestAsync during the unlock call also count as authentication.
         /// </summary>
         private async Task UnlockAsync(
-                Session session, string password, System.Threading.CancellationToken token) {
+                Session session, string password, CancellationToken token) {
             Dictionary<string, object> response = await RequestAsync(
                 session, "unlock", new { pw = password }, PanelTimeout, token).ConfigureAwait(false);
             string raw = Text(response, "token");
@@ -719,7 +719,7 @@ namespace RalleVan.Live {
         /// for later requests in this session.
         /// </summary>
         private async Task<Dictionary<string, object>> ReadAsync(
-                Session session, string endpoint, int timeout, System.Threading.CancellationToken token) {
+                Session session, string endpoint, int timeout, CancellationToken token) {
             try {
                 return await RequestAsync(session, endpoint, null, timeout, token).ConfigureAwait(false);
             } catch (UnauthorizedAccessException) {
@@ -731,14 +731,14 @@ namespace RalleVan.Live {
 
         private async Task<Dictionary<string, object>> RequestAsync(
                 Session session, string endpoint, object body, int timeout,
-                System.Threading.CancellationToken callerToken, bool post = false) {
+                CancellationToken callerToken, bool post = false) {
             Uri uri = new Uri(session.Origin, "api/v1/" + endpoint);
             // The linked source cancels on either the caller's token or the per-request timeout.
             // The catch below tells the two apart.
-            using (CancellationTokenSource timer = CancellationTokenSource.CreateLinkedTokenSource(callerToken))
+            using (CancellationTokenSource deadline = CancellationTokenSource.CreateLinkedTokenSource(callerToken))
             using (HttpRequestMessage request = new HttpRequestMessage(
                     (post || body != null) ? HttpMethod.Post : HttpMethod.Get, uri)) {
-                timer.CancelAfter(timeout);
+                deadline.CancelAfter(timeout);
                 request.Headers.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
                 // Origin and Referer are set to the device's own panel address.
                 request.Headers.TryAddWithoutValidation(
@@ -759,9 +759,9 @@ namespace RalleVan.Live {
                     // size cap while streaming.
                     using (HttpResponseMessage response = await http.SendAsync(
                             request, HttpCompletionOption.ResponseHeadersRead,
-                            timer.Token).ConfigureAwait(false))
+                            deadline.Token).ConfigureAwait(false))
                     using (CancellationTokenRegistration cancelRead =
-                            timer.Token.Register(response.Dispose)) {
+                            deadline.Token.Register(response.Dispose)) {
                         // For unlock, a 400 is treated as a rejected password rather than a
                         // generic HTTP error.
                         if (response.StatusCode == HttpStatusCode.Unauthorized ||
@@ -790,7 +790,7 @@ namespace RalleVan.Live {
                             }
                         }
                         Dictionary<string, object> envelope = await ReadJsonAsync(
-                            response.Content, timer.Token).ConfigureAwait(false);
+                            response.Content, deadline.Token).ConfigureAwait(false);
                         // The envelope counts as a refusal when success is false or when error or
                         // err holds anything other than null, false or "".
                         if (Value(envelope, "success") as bool? == false ||
@@ -807,7 +807,7 @@ namespace RalleVan.Live {
                     // Errors thrown after the linked token fired are cancellation effects. A
                     // caller cancellation surfaces as OperationCanceledException; otherwise the
                     // deadline ran out and TimeoutException is thrown.
-                    if (timer.IsCancellationRequested &&
+                    if (deadline.IsCancellationRequested &&
                             (error is OperationCanceledException || error is HttpRequestException ||
                              error is IOException || error is ObjectDisposedException)) {
                         callerToken.ThrowIfCancellationRequested();
@@ -829,7 +829,7 @@ namespace RalleVan.Live {
         /// leading BOM removed.
         /// </summary>
         private static async Task<Dictionary<string, object>> ReadJsonAsync(
-            HttpContent content, System.Threading.CancellationToken token) {
+            HttpContent content, CancellationToken token) {
             if (content == null) { return new Dictionary<string, object>(); }
             long? length = content.Headers.ContentLength;
             if (length > MaxResponseBytes) { throw new InvalidDataException("A resposta da ASIC excedeu 2 MiB."); }
@@ -862,7 +862,7 @@ namespace RalleVan.Live {
         /// "UserPool".
         /// </summary>
         private async Task<List<Dictionary<string, object>>> ReadRawPoolsAsync(
-                Session session, System.Threading.CancellationToken token) {
+                Session session, CancellationToken token) {
             Dictionary<string, object> settings = Unwrap(await ReadAsync(
                 session, "settings", PanelTimeout, token).ConfigureAwait(false), "miner", "settings");
             IList source = Value(Map(Value(settings, "miner")), "pools") as IList;
@@ -1016,11 +1016,10 @@ namespace RalleVan.Live {
         private static bool HasVnishFirmware(Dictionary<string, object> info) {
             string firmware = Normalize(Text(info, "fw_name"));
             string build = Normalize(Text(info, "build_name"));
-            bool supported = (firmware.StartsWith("vnish", StringComparison.Ordinal) ||
+            return (firmware.StartsWith("vnish", StringComparison.Ordinal) ||
                 firmware.StartsWith("rallevan", StringComparison.Ordinal) ||
                 build.StartsWith("rallevan", StringComparison.Ordinal)) &&
                 FirmwareVersion.IsMatch(Text(info, "fw_version"));
-            return supported;
         }
 
         /// <summary>
@@ -1251,7 +1250,7 @@ namespace RalleVan.Live {
             return output;
         }
 
-        private static bool FlagUnclassifiedPool(Dictionary<string, object> pool) {
+        private static bool IsUnclassifiedPool(Dictionary<string, object> pool) {
             return Value(pool, "unclassified") as bool? == true;
         }
 
