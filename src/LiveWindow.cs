@@ -107,7 +107,7 @@ namespace RalleVan.Live {
                 }
             };
             var background = Color.FromArgb(11, 17, 24);
-            Text = "Toolkit RalleVan";
+            Text = Program.Title;
             StartPosition = FormStartPosition.CenterScreen;
             ClientSize = new Size(1250, 840);
             MinimumSize = new Size(570, 470);
@@ -520,17 +520,17 @@ namespace RalleVan.Live {
                     FinishTest("FAIL: receita estimada com entrada manual e frota vazia.");
                     return;
                 }
-                var credits = await core.ExecuteScriptAsync(
+                var launchReplays = await core.ExecuteScriptAsync(
                     "(()=>{document.querySelector('[data-ui=replay-launch]').click();const visible=!document.querySelector('[data-view=launch]').hidden;document.querySelector('[data-launch=skip]').click();return visible&&!document.querySelector('[data-view=overview]').hidden;})()"
                 );
-                if (credits != "true") {
+                if (launchReplays != "true") {
                     FinishTest("FAIL: repetição da abertura.");
                     return;
                 }
-                var liveExtension = await core.ExecuteScriptAsync(
+                var poolAreaOpens = await core.ExecuteScriptAsync(
                     "(()=>{document.querySelector('[data-nav=poolinfo]').click();return !document.querySelector('[data-view=poolinfo]').hidden&&document.querySelector('[data-view=overview]').hidden;})()"
                 );
-                if (liveExtension != "true") {
+                if (poolAreaOpens != "true") {
                     FinishTest("FAIL: navegação para a área Pool.");
                     return;
                 }
@@ -578,7 +578,7 @@ namespace RalleVan.Live {
         /// the window so the test run ends.
         /// </summary>
         private void FinishTest(string output) {
-            File.WriteAllText(Path.Combine(data, "native-check.txt"), output, System.Text.Encoding.UTF8);
+            File.WriteAllText(Path.Combine(data, "native-check.txt"), output, Encoding.UTF8);
             Close();
         }
     }
