@@ -8,11 +8,8 @@
  */
 using System;
 using System.Collections.Generic;
-using System.IO.Compression;
 using System.Linq;
-using System.Net.Http;
 using System.Threading;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Windows.Foundation;
 using Windows.Media.Core;

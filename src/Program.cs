@@ -6,18 +6,12 @@
  * window depends on those assemblies. Any failure along that path ends in one error message box.
  */
 using System;
-using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using System.Net.Http;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using System.Security.AccessControl;
-using System.Security.Principal;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace RalleVan.Live
