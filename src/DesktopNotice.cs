@@ -35,12 +35,12 @@ namespace RalleVan.Live
             Label eyebrow = new Label { Location = new Point(18, 10), Width = 300, Height = 19, Text = "RALLEVAN  ·  ATENÇÃO", ForeColor = Color.FromArgb(255, 157, 164) };
             Label heading = new Label { Location = new Point(18, 31), Width = 326, Height = 22, Text = title, AutoEllipsis = true, UseMnemonic = false };
             Label body = new Label { Location = new Point(18, 57), Width = 326, Height = 44, Text = detail, AutoEllipsis = true, UseMnemonic = false };
-            Button dispense = new Button { Location = new Point(255, 104), Size = new Size(89, 28), Text = "Dispensar", FlatStyle = FlatStyle.Flat };
+            Button dismiss = new Button { Location = new Point(255, 104), Size = new Size(89, 28), Text = "Dispensar", FlatStyle = FlatStyle.Flat };
             Button review = new Button { Location = new Point(18, 104), Size = new Size(132, 28), Text = "Ver no Toolkit", FlatStyle = FlatStyle.Flat };
-            dispense.Click += delegate { Close(); };
+            dismiss.Click += delegate { Close(); };
             // Closes first, so the alert is gone whatever the callback then does.
             review.Click += delegate { Close(); openToolkit(); };
-            Controls.AddRange(new Control[] { accent, eyebrow, heading, body, dispense, review });
+            Controls.AddRange(new Control[] { accent, eyebrow, heading, body, dismiss, review });
 
             Rectangle area = screen.WorkingArea;
             // Places the form 18 px in from the bottom-right corner, and Math.Max keeps it on
