@@ -89,11 +89,11 @@ namespace RalleVan.Live
                     await Task.WhenAll(mempool, blocks).ConfigureAwait(false);
                     // If the blocks request failed, WhenAll has already thrown, so no price
                     // fallback is attempted in that case.
-                    double yieldPerDaySat = ReadNetworkYield(blocks.Result, clock());
+                    double yieldPerDayBtc = ReadNetworkYield(blocks.Result, clock());
                     // GetMempoolSpot returns null rather than throwing for recognized failures,
                     // which is what triggers the second exchange.
                     SpotPrice spot = mempool.Result ?? await GetMercadoBitcoinSpot(token).ConfigureAwait(false);
-                    double hashprice = yieldPerDaySat * spot.Brl;
+                    double hashprice = yieldPerDayBtc * spot.Brl;
                     if (!Positive(hashprice)) throw new InvalidOperationException(Unavailable);
                     quote = Payload.Obj("coin", "BTC", "hashprice", hashprice, "observedAt", spot.ObservedAt.ToString("o"), "source", spot.Source);
                     // The five-minute window is measured from after the fetch, so slow responses
