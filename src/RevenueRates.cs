@@ -214,15 +214,15 @@ namespace RalleVan.Live
 		}
 		private static double? ReadPositive(object value)
 		{
-			double num;
+			double number;
 			string text = Convert.ToString(value, CultureInfo.InvariantCulture);
 			// Only digits and a decimal point parse, so "12.5" passes while "-1" or "1e3" give
 			// null, as do zero and infinity.
-			if (!double.TryParse(text, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out num) || !(num > 0.0) || double.IsInfinity(num))
+			if (!double.TryParse(text, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out number) || !(number > 0.0) || double.IsInfinity(number))
 			{
 				return null;
 			}
-			return num;
+			return number;
 		}
 		/// <summary>
 		/// The validated price and time of one ticker.
