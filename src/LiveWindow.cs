@@ -175,14 +175,14 @@ namespace RalleVan.Live {
                 core.Settings.IsWebMessageEnabled = true;
                 // Marking new windows as handled and opening nothing keeps popups from leaving the
                 // single page.
-                core.NewWindowRequested += (origin, request) => request.Handled = true;
+                core.NewWindowRequested += (source, request) => request.Handled = true;
                 // Any navigation except the exact Page URI is cancelled, including reloads that
                 // add a query or fragment.
-                core.NavigationStarting += (origin, request) => request.Cancel = request.Uri != Page;
-                core.DownloadStarting += (origin, request) => request.Cancel = true;
+                core.NavigationStarting += (source, request) => request.Cancel = request.Uri != Page;
+                core.DownloadStarting += (source, request) => request.Cancel = true;
                 core.AddWebResourceRequestedFilter("http://*", CoreWebView2WebResourceContext.All);
                 core.AddWebResourceRequestedFilter("https://*", CoreWebView2WebResourceContext.All);
-                core.WebResourceRequested += (origin, request) => {
+                core.WebResourceRequested += (source, request) => {
                     // Every http or https request whose URI is not exactly Page gets a 403
                     // response built here instead of reaching the network.
                     if (request.Request.Uri != Page)
@@ -200,7 +200,7 @@ namespace RalleVan.Live {
                     uri => OpenBrowser(uri)
                 );
                 core.WebMessageReceived += Receive;
-                core.NavigationCompleted += async (origin, navigation) => {
+                core.NavigationCompleted += async (source, navigation) => {
                     // On failure the loading label stays visible with the error text, and in
                     // self-test mode the result file is written.
                     if (!navigation.IsSuccess) {
